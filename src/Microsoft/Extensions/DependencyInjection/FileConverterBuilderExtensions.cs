@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Evrerel.ImportExport;
+using System.Text;
 
 namespace Microsoft.Extensions.DependencyInjection;
 
@@ -15,6 +16,8 @@ public static class FileConverterBuilderExtensions
         // TryAdd keeps any IFileConverterService registered earlier, so a custom implementation
         // added before this call is not replaced.
         services.TryAddSingleton<IFileConverterService, FileConverterService>();
+        // The text parsers read and write GB2312, which .NET finds only through this provider.
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         return new FileConverterBuilder(services);
     }
 
