@@ -184,4 +184,85 @@ public class FileConverterServiceTests
         Assert.Equal("Birthday", enumerable[2].Column.ColumnName);
         Assert.Equal((typeof(DateTime?), 30), (nonGeneric[2].FieldType, nonGeneric[1].GetValue(Records[0])));
     }
+
+    [Theory]
+    [InlineData("csv")]
+    [InlineData("txt")]
+    [InlineData("xlsx")]
+    public void Parse_ColumnWithIndex_TakesThatHeaderField(string ext)
+    {
+        var service = Service();
+        var columns = new List<FieldColumn<Person>>
+        {
+            new("Name", "Name") { Column = { Index = 1 } },
+            new("Age", "Age") { Column = { Index = 2 } },
+            new("Remark", "Remark"),
+        };
+
+        var list = service.Parse(Upload("p." + ext, File(ext, new object[] { "姓名", "年龄" }, new object[] { "张三", 30 })), columns, out _);
+
+        Assert.Equal(("姓名", "年龄"), (columns[0].Column.ColumnName, columns[1].Column.ColumnName));
+        Assert.Equal(("张三", 30), (list[0].Name, list[0].Age));
+    }
+
+    [Theory]
+    [InlineData("csv")]
+    [InlineData("xlsx")]
+    public void Parse_ErrorRowsKeyedByLineInFile(string ext)
+    {
+        var service = Service();
+        var file = Upload("p." + ext, File(ext, new object[] { "人员" }, People[0], People[2], People[1]));
+        var jsonColumns = new List<FieldColumn> { new("Age", null, typeof(int), "Age") };
+
+        service.Parse(file, Columns(), out var errorRows, 2, 3);
+        service.Parse(file, jsonColumns, out var jsonErrorRows, 2, 3);
+
+        Assert.Equal(new[] { 3 }, errorRows.Keys);
+        Assert.Equal(new[] { 3 }, jsonErrorRows.Keys);
+    }
+
+    [Fact]
+    public void Parse_MissingColumns_KeyFailsRowByItsOwnName_OthersTakeDefaults()
+    {
+        var service = Service();
+        var file = Upload("p.csv", File("csv", People));
+        var columns = Columns();
+        columns.Add(new("Remark", "备注") { DefaultValue = "none" });
+        columns.Add(new("Level", "级别") { FieldConvert = v => v ?? 7 });
+        var keyed = Columns();
+        keyed.Add(new("Remark", "Code") { Column = { Key = true } });
+        var jsonKeyed = new List<FieldColumn> { new("Name", null, typeof(string), "Name"), new("Code", null, typeof(string), "Code") { Column = { Key = true } } };
+
+        var list = service.Parse(file, columns, out var errorRows);
+        var good = Upload("p.csv", File("csv", People[0], People[1]));
+        service.Parse(good, keyed, out var keyedErrors);
+        service.Parse(good, jsonKeyed, out var jsonKeyedErrors);
+
+        Assert.Equal(("none", 7), (list[0].Remark, list[0].Level));
+        Assert.StartsWith("Age: ", errorRows[3]);
+        Assert.Equal("Code不存在", keyedErrors[2]);
+        Assert.Equal("Code不存在", jsonKeyedErrors[2]);
+    }
+
+    [Fact]
+    public void Parse_Json_UInt32AboveInt32Max()
+    {
+        var service = Service();
+        var columns = new List<FieldColumn> { new("Big", null, typeof(uint), "Big") };
+
+        var json = service.Parse(Upload("p.csv", File("csv", new object[] { "Big" }, new object[] { "3000000000" })), columns, out var errorRows);
+
+        Assert.Empty(errorRows);
+        Assert.Equal(3000000000L, json[0]["Big"].GetValue<long>());
+    }
+
+    [Fact]
+    public void ToTextAndCsv_JsonArrayWithoutColumns_WriteEachObjectsValues()
+    {
+        var service = Service();
+        var table = Table()["Table"].AsArray();
+
+        Assert.Equal("张三,30,true\n", Encoding.UTF8.GetString(service.ToText(table)));
+        Assert.Equal("张三;30;true\n", Gb2312(service.ToCsv(table, null, false, ";")));
+    }
 }

@@ -131,7 +131,6 @@ public class FileConverterService : IFileConverterService
             // Each row from the parser is indexable both by column name and by position.
             var source = parser.Parse(stream, headerRow,firstDataRow,splitChars, columns.ToList<FieldColumn>());
             int count = source.Count;
-            var index = 1;
             foreach (var item in source)
             {
                 // Requires a public parameterless constructor on T, since the instance is created
@@ -142,6 +141,8 @@ public class FileConverterService : IFileConverterService
                 {
                     foreach (var f in columns.Where(f=>!f.Column.Ignore))
                     {
+                        // Only the cell of the column being read names an error.
+                        t = null;
 
                         // Index is 1-based; -1 means it has not been resolved yet.
                         var idx = f.Column.Index ?? -1;
@@ -206,16 +207,11 @@ public class FileConverterService : IFileConverterService
                 }
                 catch (Exception ex)
                 {
-                    // Prefixes the column of the last cell read, which may be earlier than the one
-                    // that failed when the error comes from a missing key column.
+                    // Prefixes the column that failed; a missing key column has no cell to name.
                     var errmsg = (t == null ? "" : t.ColumnName + ": ") + ex.GetBaseException().Message;
-                    // The key is index + 1, so the first data row is reported as 2, matching the
-                    // default header row 1 and first data row 2; other header settings shift this
-                    // off the real sheet row.
-                    errorRows.Add(index + 1, errmsg);
+                    // The key is the row's own line number in the file, as the parser numbered it.
+                    errorRows.Add(item[0].Row, errmsg);
                 }
-
-                index++;
             }
 
         }
@@ -246,7 +242,6 @@ public class FileConverterService : IFileConverterService
         {
             var source = parser.Parse(stream, headerRow,firstDataRow,splitChars, columns);
             var count = source.Count;
-            var index = 1;
             foreach (var item in source)
             {
                 var obj = new JsonObject();
@@ -255,6 +250,8 @@ public class FileConverterService : IFileConverterService
                 {
                     foreach (var f in columns.Where(f=>!f.Column.Ignore))
                     {
+                        // Only the cell of the column being read names an error.
+                        t = null;
                         var idx = f.Column.Index ?? -1;
 
                         if (idx == -1)
@@ -309,10 +306,8 @@ public class FileConverterService : IFileConverterService
                 catch (Exception ex)
                 {
                     var errmsg = (t == null ? "" : t.ColumnName + ": ") + ex.GetBaseException().Message;
-                    errorRows.Add(index + 1, errmsg);
+                    errorRows.Add(item[0].Row, errmsg);
                 }
-
-                index++;
             }
         }
 
@@ -339,12 +334,10 @@ public class FileConverterService : IFileConverterService
             case TypeCode.Int16:
             case TypeCode.UInt16:
             case TypeCode.Int32:
-            case TypeCode.UInt32:
                 {
-                    // Unsigned 32-bit values above int.MaxValue overflow here, so UInt32 is only
-                    // safe up to 2147483647.
                     return JsonValue.Create(Convert.ToInt32(obj));
                 }
+            case TypeCode.UInt32:
             case TypeCode.Int64:
             case TypeCode.UInt64:
                 {

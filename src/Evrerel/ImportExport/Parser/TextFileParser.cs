@@ -1,6 +1,7 @@
 using System.Collections;
 using System.IO;
 using System.Text;
+using System.Text.Json.Nodes;
 
 namespace Evrerel.ImportExport.Parser
 {
@@ -98,10 +99,10 @@ namespace Evrerel.ImportExport.Parser
                     if (columns != null && columns.Any(f => f.Column?.Index > 0))
                     {
                         // Header text overwrites ColumnName only when some column has an Index
-                        // above 0. Index n takes the header field at position n.
+                        // above 0. Index is 1-based, so Index n takes the n-th header field.
                         for (int i = 1; i <= columns.Count; i++)
                         {
-                            var theColumn = columns.FirstOrDefault(f => f.Column?.Index == i - 1);
+                            var theColumn = columns.FirstOrDefault(f => f.Column?.Index == i);
                             if (theColumn != null)
                             {
                                 theColumn.Column.ColumnName = names[i - 1];
@@ -234,7 +235,8 @@ namespace Evrerel.ImportExport.Parser
 
             foreach (var item in source)
             {
-                sb.AppendLine(string.Join(splitString, columns.Select(s => s.GetValue(item))));
+                // With no columns, a JSON row writes its own values in their order.
+                sb.AppendLine(string.Join(splitString, columns?.Select(s => s.GetValue(item)) ?? ((JsonObject)item).Select(p => p.Value)));
                 // Adds spaceRow blank lines after every record, including the last one. Zero or a
                 // negative count adds none.
                 for (var i = 0; i < spaceRow; i++)
