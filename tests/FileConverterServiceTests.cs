@@ -1,7 +1,6 @@
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Evrerel.ImportExport.Parser;
 using NPOI.SS.UserModel;
 using Xunit;
 using static Evrerel.ImportExport.Tests.TestData;
