@@ -33,7 +33,8 @@ public class FileConverterServiceTests
     {
         var service = Service();
 
-        var list = service.Parse(Upload("people." + ext, File(ext, People)), Columns(), out var errorRows);
+        // The good line has one more field than the header, as a trailing separator gives.
+        var list = service.Parse(Upload("people." + ext, File(ext, People[0], People[1].Append("").ToArray(), People[2])), Columns(), out var errorRows);
 
         var person = Assert.Single(list);
         Assert.Equal(("张三", 30, new DateTime(1990, 5, 1), true), (person.Name, person.Age, person.Birthday, person.Active));
@@ -96,6 +97,7 @@ public class FileConverterServiceTests
         Assert.StartsWith("Name,Age,Birthday,Active,Remark,Level\n张三,30,", Gb2312(service.ToCsv(Records)));
         Assert.Equal("Name,Age,Active\n张三,30,True\n", Gb2312(service.ToCsv(Table())));
         Assert.Equal("姓名,年龄\n张三,30\n", Gb2312(service.ToCsv(Table()["Table"].AsArray(), columns)));
+        Assert.Equal("\"Smith, \"\"Jo\"\"\",30\n", Gb2312(service.ToCsv(new[] { new Person { Name = "Smith, \"Jo\"", Age = 30 } }, columns, false)));
     }
 
     [Fact]
@@ -107,6 +109,7 @@ public class FileConverterServiceTests
         Assert.StartsWith("张三,30,", Encoding.UTF8.GetString(service.ToText(Records)));
         Assert.Equal("张三,30,True\n", Encoding.UTF8.GetString(service.ToText(Table())));
         Assert.Equal("姓名\n张三\n", Encoding.UTF8.GetString(service.ToText(Table()["Table"].AsArray(), columns, true)));
+        Assert.Equal("\"a,\nb\"\n", Encoding.UTF8.GetString(service.ToText(new[] { new Person { Name = "a,\nb" } }, columns)));
     }
 
     [Fact]

@@ -106,7 +106,7 @@ namespace Evrerel.ImportExport.Parser
                         for (int i = 1; i <= columns.Count; i++)
                         {
                             var theColumn = columns.FirstOrDefault(f => f.Column?.Index == i);
-                            if (theColumn != null)
+                            if (theColumn != null && i <= names.Length)
                             {
                                 theColumn.Column.ColumnName = names[i - 1];
                             }
@@ -143,9 +143,9 @@ namespace Evrerel.ImportExport.Parser
                     Cell[] cells = new Cell[theCells.Length];
                     for (int i = 0; i < theCells.Length; i++)
                     {
-                        // Cell i takes its name from the same position in names. Its row is the
-                        // 1-based line number within the file.
-                        cells[i] = new Cell(index: i, row: currentRow, columnName: names[i], value: theCells[i]);
+                        // Cell i takes its name from the same position in names, or none past its
+                        // end. Its row is the 1-based line number within the file.
+                        cells[i] = new Cell(index: i, row: currentRow, columnName: i < names.Length ? names[i] : null, value: theCells[i]);
                     }
                     rows.Add(new Row(cells));
                     currentRow++;
@@ -235,18 +235,23 @@ namespace Evrerel.ImportExport.Parser
                 throw new ArgumentNullException(nameof(source));
             }
 
+            // A value holding the separator, a quote or a line break is quoted, with its quotes
+            // doubled, so that it stays one field.
+            string Quote(object value) => value?.ToString() is string text && (text.Contains(splitString) || text.IndexOfAny(new[] { '"', '\r', '\n' }) >= 0)
+                ? "\"" + text.Replace("\"", "\"\"") + "\"" : value?.ToString();
+
             var sb = new StringBuilder();
             if (includeHeader)
             {
                 // The header uses ColumnName, falling back to FieldName, in the same column order
                 // as the value lines below.
-                sb.AppendLine(string.Join(splitString, columns.Select(s => s.Column?.ColumnName ?? s.FieldName)));
+                sb.AppendLine(string.Join(splitString, columns.Select(s => Quote(s.Column?.ColumnName ?? s.FieldName))));
             }
 
             foreach (var item in source)
             {
                 // With no columns, a JSON row writes its own values in their order.
-                sb.AppendLine(string.Join(splitString, columns?.Select(s => s.GetValue(item)) ?? ((JsonObject)item).Select(p => p.Value)));
+                sb.AppendLine(string.Join(splitString, columns?.Select(s => Quote(s.GetValue(item))) ?? ((JsonObject)item).Select(p => Quote(p.Value))));
                 // Adds spaceRow blank lines after every record, including the last one. Zero or a
                 // negative count adds none.
                 for (var i = 0; i < spaceRow; i++)

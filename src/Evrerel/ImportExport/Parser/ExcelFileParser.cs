@@ -69,7 +69,7 @@ namespace Evrerel.ImportExport.Parser
                     for (int i = 1; i <= columns.Count; i++)
                     {
                         var theColumn = columns.FirstOrDefault(f => f.Column?.Index == i);
-                        if (theColumn != null)
+                        if (theColumn != null && i <= names.Length)
                         {
                             theColumn.Column.ColumnName = names[i - 1];
                         }
