@@ -123,26 +123,23 @@ public class FileConverterService : IFileConverterService
         errorRows = new Dictionary<int, string>();
         if (parser != null)
         {
-            list = new List<T>();
-
             var type = typeof(T);
             var assembly = System.Reflection.Assembly.GetAssembly(type);
 
             // Each row from the parser is indexable both by column name and by position.
             var source = parser.Parse(stream, headerRow,firstDataRow,splitChars, columns.ToList<FieldColumn>());
-            int count = source.Count;
             foreach (var item in source)
             {
                 // Requires a public parameterless constructor on T, since the instance is created
                 // by full type name from T's assembly.
                 var obj = assembly.CreateInstance(type.FullName);
-                Cell t = null;
+                Cell cell = null;
                 try
                 {
                     foreach (var f in columns.Where(f=>!f.Column.Ignore))
                     {
                         // Only the cell of the column being read names an error.
-                        t = null;
+                        cell = null;
 
                         // Index is 1-based; -1 means it has not been resolved yet.
                         var idx = f.Column.Index ?? -1;
@@ -182,9 +179,8 @@ public class FileConverterService : IFileConverterService
                         }
 
                         // Column indexes are 1-based, while rows are read by 0-based position.
-                        var t1 = item[idx - 1];
-                        t = t1;
-                        if (t1 != null)
+                        cell = item[idx - 1];
+                        if (cell != null)
                         {
                             object value = null;
                             if (f.FieldConvert != null)
@@ -192,12 +188,12 @@ public class FileConverterService : IFileConverterService
                                 // For typed records the custom converter sees the raw cell value
                                 // and its result is then converted to the field type; the JSON
                                 // path below converts first and calls the converter afterwards.
-                                value = ChangeType(f.FieldConvert(t1.Value), f.FieldType);
+                                value = ChangeType(f.FieldConvert(cell.Value), f.FieldType);
 
                             }
                             else
                             {
-                                value = ChangeType(t1.Value, f.FieldType);
+                                value = ChangeType(cell.Value, f.FieldType);
                             }
                             f.SetValue(obj, value);
                         }
@@ -208,7 +204,7 @@ public class FileConverterService : IFileConverterService
                 catch (Exception ex)
                 {
                     // Prefixes the column that failed; a missing key column has no cell to name.
-                    var errmsg = (t == null ? "" : t.ColumnName + ": ") + ex.GetBaseException().Message;
+                    var errmsg = (cell == null ? "" : cell.ColumnName + ": ") + ex.GetBaseException().Message;
                     // The key is the row's own line number in the file, as the parser numbered it.
                     errorRows.Add(item[0].Row, errmsg);
                 }
@@ -241,17 +237,16 @@ public class FileConverterService : IFileConverterService
         if (parser != null)
         {
             var source = parser.Parse(stream, headerRow,firstDataRow,splitChars, columns);
-            var count = source.Count;
             foreach (var item in source)
             {
                 var obj = new JsonObject();
-                Cell t = null;
+                Cell cell = null;
                 try
                 {
                     foreach (var f in columns.Where(f=>!f.Column.Ignore))
                     {
                         // Only the cell of the column being read names an error.
-                        t = null;
+                        cell = null;
                         var idx = f.Column.Index ?? -1;
 
                         if (idx == -1)
@@ -285,12 +280,10 @@ public class FileConverterService : IFileConverterService
 
                         }
 
-                        var t1 = item[idx - 1];
-                        t = t1;
-                        if (t1 != null)
+                        cell = item[idx - 1];
+                        if (cell != null)
                         {
-                            object value = null;
-                            value = ChangeType(t1.Value, f.FieldType);
+                            object value = ChangeType(cell.Value, f.FieldType);
                             if (f.FieldConvert != null)
                             {
                                 // Unlike the typed path, the converter here receives the already
@@ -305,7 +298,7 @@ public class FileConverterService : IFileConverterService
                 }
                 catch (Exception ex)
                 {
-                    var errmsg = (t == null ? "" : t.ColumnName + ": ") + ex.GetBaseException().Message;
+                    var errmsg = (cell == null ? "" : cell.ColumnName + ": ") + ex.GetBaseException().Message;
                     errorRows.Add(item[0].Row, errmsg);
                 }
             }
