@@ -427,12 +427,12 @@ public class FileConverterService : IFileConverterService
             columns = new List<ExportColumn>();
             foreach (var col in cols)
             {
-                var t = col["Name"].ToString();
-                var ft = col["TypeFullName"]?.GetValue<string>()??"System.String";
+                var name = col["Name"].ToString();
+                var typeName = col["TypeFullName"]?.GetValue<string>()??"System.String";
                 // Type.GetType returns null for names it cannot resolve, so such columns get a
                 // null field type.
-                Type fieldType = Type.GetType(ft);
-                columns.Add(new ExportColumn(t, null, fieldType, t));
+                Type fieldType = Type.GetType(typeName);
+                columns.Add(new ExportColumn(name, null, fieldType, name));
             }
         }
         return ToCsv((JsonArray)source["Table"], columns, includeHeader, splitString, spaceRow);
@@ -490,10 +490,10 @@ public class FileConverterService : IFileConverterService
             columns = new List<ExportColumn>();
             foreach (var col in cols)
             {
-                var t = col["Name"].ToString();
-                var ft = col["TypeFullName"]?.GetValue<string>()??"System.String";
-                Type fieldType = Type.GetType(ft);
-                columns.Add(new ExportColumn(t, null, fieldType, t));
+                var name = col["Name"].ToString();
+                var typeName = col["TypeFullName"]?.GetValue<string>()??"System.String";
+                Type fieldType = Type.GetType(typeName);
+                columns.Add(new ExportColumn(name, null, fieldType, name));
             }
         }
         
@@ -580,10 +580,10 @@ public class FileConverterService : IFileConverterService
             columns = new List<ExportColumn>();
             foreach (var col in cols)
             {
-                var t = col["Name"].ToString();
-                var ft = col["TypeFullName"]?.GetValue<string>()??"System.String";
-                var fieldType = Type.GetType(ft);
-                columns.Add(new ExportColumn(t, null, fieldType, t));
+                var name = col["Name"].ToString();
+                var typeName = col["TypeFullName"]?.GetValue<string>()??"System.String";
+                var fieldType = Type.GetType(typeName);
+                columns.Add(new ExportColumn(name, null, fieldType, name));
             }
         }
         return ToText((JsonArray)source["Table"], columns, includeHeader, splitString, spaceRow);
