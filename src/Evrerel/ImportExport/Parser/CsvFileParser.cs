@@ -261,8 +261,7 @@ namespace Evrerel.ImportExport.Parser
             }
 
             Encoding encoding = Encoding.GetEncoding("GB2312");
-            var data = encoding.GetBytes(sb.ToString());
-            return data;
+            return encoding.GetBytes(sb.ToString());
         }
         #endregion
     }

@@ -250,8 +250,7 @@ namespace Evrerel.ImportExport.Parser
                 }
             }
 
-            var data = Encoding.UTF8.GetBytes(sb.ToString());
-            return data;
+            return Encoding.UTF8.GetBytes(sb.ToString());
         }
         #endregion
     }
