@@ -235,23 +235,18 @@ namespace Evrerel.ImportExport.Parser
                 throw new ArgumentNullException(nameof(source));
             }
 
-            // A value holding the separator, a quote or a line break is quoted, with its quotes
-            // doubled, so that it stays one field.
-            string Quote(object value) => value?.ToString() is string text && (text.Contains(splitString) || text.IndexOfAny(new[] { '"', '\r', '\n' }) >= 0)
-                ? "\"" + text.Replace("\"", "\"\"") + "\"" : value?.ToString();
-
             var sb = new StringBuilder();
             if (includeHeader)
             {
                 // The header uses ColumnName, falling back to FieldName, in the same column order
                 // as the value lines below.
-                sb.AppendLine(string.Join(splitString, columns.Select(s => Quote(s.Column?.ColumnName ?? s.FieldName))));
+                sb.AppendLine(string.Join(splitString, columns.Select(s => Quote(s.Column?.ColumnName ?? s.FieldName, splitString))));
             }
 
             foreach (var item in source)
             {
                 // With no columns, a JSON row writes its own values in their order.
-                sb.AppendLine(string.Join(splitString, columns?.Select(s => Quote(s.GetValue(item))) ?? ((JsonObject)item).Select(p => Quote(p.Value))));
+                sb.AppendLine(string.Join(splitString, columns?.Select(s => Quote(s.GetValue(item), splitString)) ?? ((JsonObject)item).Select(p => Quote(p.Value, splitString))));
                 // Adds spaceRow blank lines after every record, including the last one. Zero or a
                 // negative count adds none.
                 for (var i = 0; i < spaceRow; i++)
@@ -264,5 +259,14 @@ namespace Evrerel.ImportExport.Parser
             return encoding.GetBytes(sb.ToString());
         }
         #endregion
+
+        private static readonly char[] QuotedChars = { '"', '\r', '\n' };
+
+        /// <summary>
+        /// A value holding the separator, a quote or a line break is quoted, with its quotes
+        /// doubled, so that it stays one field.
+        /// </summary>
+        internal static string Quote(object value, string splitString) => value?.ToString() is string text && (text.Contains(splitString) || text.IndexOfAny(QuotedChars) >= 0)
+            ? "\"" + text.Replace("\"", "\"\"") + "\"" : value?.ToString();
     }
 }
